@@ -177,6 +177,7 @@ namespace ExcelToXmlConverter
             string zipPath = Path.Combine(OutputFolder, zipFileName);
 
             CreateXml(header, records, xmlPath);
+            ShowXmlPreview(xmlPath);
 
             CreateZipArchive(xmlPath, zipPath, xmlFileName);
 
