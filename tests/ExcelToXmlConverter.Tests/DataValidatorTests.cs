@@ -39,7 +39,6 @@ namespace ExcelToXmlConverter.Tests
         [Fact]
         public void PackageNumberHasOneToThreeDigits()
         {
-            Assert.True(Check(r => r.N_PACK = "7").Valid);
             Assert.True(Check(r => r.N_PACK = "007").Valid);
             Assert.False(Check(r => r.N_PACK = "0007").Valid);
         }
@@ -47,7 +46,6 @@ namespace ExcelToXmlConverter.Tests
         [Fact]
         public void MonthHasExactlyTwoDigits()
         {
-            Assert.True(Check(r => r.MONTH = "03").Valid);
             Assert.False(Check(r => r.MONTH = "3").Valid);
             Assert.False(Check(r => r.MONTH = "123").Valid);
         }

@@ -8,7 +8,6 @@ using System.IO.Compression;
 using System.Reflection;
 using System.Xml.Linq;
 using ClosedXML.Excel;
-using ExcelToXmlConverter;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
