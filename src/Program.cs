@@ -214,11 +214,11 @@ namespace ExcelToXmlConverter
                 // The name uses the last two digits of YEAR, MONTH padded to two and N_PACK padded
                 // to three: CODEM 123456, YEAR 2024, MONTH 3 and N_PACK 7 give
                 // W01T34M123456_2403007.
-                string godPadez = header.YEAR.Length >= 2 ? header.YEAR.Substring(header.YEAR.Length - 2) : header.YEAR;
-                string mesPadez = header.MONTH.PadLeft(2, '0');
-                string nPadez = header.N_PACK.PadLeft(3, '0');
+                string yearSuffix = header.YEAR.Length >= 2 ? header.YEAR.Substring(header.YEAR.Length - 2) : header.YEAR;
+                string paddedMonth = header.MONTH.PadLeft(2, '0');
+                string paddedPack = header.N_PACK.PadLeft(3, '0');
 
-                header.NAME_F = $"W01T{header.SMO}M{header.CODEM}_{godPadez}{mesPadez}{nPadez}";
+                header.NAME_F = $"W01T{header.SMO}M{header.CODEM}_{yearSuffix}{paddedMonth}{paddedPack}";
             }
 
             return header;
@@ -245,7 +245,7 @@ namespace ExcelToXmlConverter
                 // from the number of records kept.
                 Console.WriteLine($"Всего записей в файле: {lastRow - 1}");
 
-                bool isPastRow = false;
+                bool isPastSeparator = false;
                 int emptyRowCount = 0;
 
                 for (int row = 1; row <= lastRow; row++)
@@ -256,10 +256,10 @@ namespace ExcelToXmlConverter
                     // Skip title row
                     if (string.IsNullOrWhiteSpace(surname) || surname == "Фамилия" || surname.Contains("---"))
                     {
-                        if (surname.Contains("---")) isPastRow = true;
+                        if (surname.Contains("---")) isPastSeparator = true;
                         continue;
                     }
-                    if (!isPastRow)
+                    if (!isPastSeparator)
                     {
                         if (string.IsNullOrWhiteSpace(surname))
                         {
@@ -277,15 +277,15 @@ namespace ExcelToXmlConverter
                     string patronymic = GetCellValue(ws, row, 9);
                     string birthday = GetCellValue(ws, row, 10);
                     string snils = GetCellValue(ws, row, 11);
-                    string n_police = GetCellValue(ws, row, 12);
+                    string policyNumber = GetCellValue(ws, row, 12);
                     string passport = GetCellValue(ws, row, 13);
 
                     // The passport text is split before validation. Ten or more characters give a
                     // four-character series and a six-character number, so 1234567890 gives 1234
                     // and 567890. Five to nine characters keep everything after the fourth as the
                     // number, and four or fewer leave the number empty.
-                    string docx = passport.Length >= 4 ? passport.Substring(0, 4) : "";
-                    string docn = passport.Length >= 10 ? passport.Substring(4, 6) : (passport.Length > 4 ? passport.Substring(4) : "");
+                    string docSeries = passport.Length >= 4 ? passport.Substring(0, 4) : "";
+                    string docNumber = passport.Length >= 10 ? passport.Substring(4, 6) : (passport.Length > 4 ? passport.Substring(4) : "");
 
                     // ZAP numbers the kept records from 1 without gaps, and each record gets a
                     // fresh upper-case GUID, later written as IDPAC. NUM_P and ENP both take
@@ -311,12 +311,12 @@ namespace ExcelToXmlConverter
                         SEX = "0",
                         SS = snils?.Trim() ?? "",
                         TYPE_P = "3",
-                        NUM_P = n_police ?? "",
-                        ENP = n_police ?? "",
+                        NUM_P = policyNumber ?? "",
+                        ENP = policyNumber ?? "",
                         DOCTYPE = "14",
                         PASSPORT = GetCellValue(ws, row, 13) ?? "",
-                        DOCSER = docx,
-                        DOCNUM = docn,
+                        DOCSER = docSeries,
+                        DOCNUM = docNumber,
 
                         MR = "Волгоград",
                         DATE_B = header.YEAR + "-01-01",
