@@ -304,9 +304,9 @@ namespace ExcelToXmlConverter
                         ZAP = (records.Count + 1).ToString(),
                         UUID = Guid.NewGuid().ToString().ToUpper(),
 
-                        SURNAME = surname!,
-                        NAME = name!,
-                        PATRONYMIC = patronymic!,
+                        SURNAME = surname,
+                        NAME = name,
+                        PATRONYMIC = patronymic,
                         BIRTHDAY = birthday?.Trim() ?? "",
                         SEX = "0",
                         SS = snils?.Trim() ?? "",
